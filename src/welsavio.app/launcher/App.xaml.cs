@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace WelsaVio.Launcher;
+
+public partial class App : Application;
