@@ -237,7 +237,7 @@ public partial class MainWindow : Window
                 speed = 0;
             }
             AnimateProgress(p.Fraction);
-            if (p.Phase is UpdatePhase.Downloading or UpdatePhase.Applying)
+            if (p.Phase is UpdatePhase.Downloading or UpdatePhase.Updating)
             {
                 bool downloading = p.Phase == UpdatePhase.Downloading;
                 PlayLabel.Text = downloading ? Local("Pobieranie…", "Downloading…") : Local("Aktualizacja…", "Updating…");
