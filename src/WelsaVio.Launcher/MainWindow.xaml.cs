@@ -271,44 +271,60 @@ public partial class MainWindow : Window
             }
         });
 
-        var release = await ClientUpdater.ReadReleaseAsync(cancellation.Token);
-
-        async Task<Process> PrepareAndStartAsync()
+        try
         {
-            ClientUpdater.EnsurePlainPath(gameFolder);
-            Directory.CreateDirectory(gameFolder);
-            using var clientLock = new FileStream(
-                ClientUpdater.SafePath(gameFolder, ".welsavio-update.lock"),
-                FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            if (IsGameRunning())
-                throw new InvalidOperationException(Local("Zamknij otwarte okno gry i spróbuj ponownie.", "Close the running game and try again."));
-            await ClientUpdater.PrepareAsync(release, gameFolder, reporter, cancellation.Token);
-            cancellation.Token.ThrowIfCancellationRequested();
-            await Dispatcher.InvokeAsync(() =>
-            {
-                starting = true;
-                RememberVerifiedRelease(release.Version);
-                Cancel.IsEnabled = false;
-                PlayLabel.Text = Local("Uruchamianie…", "Starting…");
-                Operation.Text = Local("Uruchamianie gry…", "Starting the game…");
-                Details.Text = "";
-                AnimateProgress(1);
-            });
-            cancellation.Token.ThrowIfCancellationRequested();
-            var startInfo = new ProcessStartInfo(ClientUpdater.SafePath(gameFolder, "otclient_dx_x64.exe"))
-            {
-                WorkingDirectory = gameFolder,
-                UseShellExecute = false,
-            };
-            return System.Diagnostics.Process.Start(startInfo)
-                ?? throw new InvalidOperationException("Nie udało się uruchomić gry.");
-        }
+            var release = await ClientUpdater.ReadReleaseAsync(cancellation.Token);
 
-        PlayLabel.Text = Local("Aktualizacja…", "Updating…");
-        session = await PrepareAndStartAsync();
-        ReadInstalledVersion();
-        RenderVersions();
-        PlayLabel.Text = Local(installedVersion is null ? "Graj" : "Aktualizuj", installedVersion is null ? "Play" : "Update");
+            async Task<Process> PrepareAndStartAsync()
+            {
+                ClientUpdater.EnsurePlainPath(gameFolder);
+                Directory.CreateDirectory(gameFolder);
+                using var clientLock = new FileStream(
+                    ClientUpdater.SafePath(gameFolder, ".welsavio-update.lock"),
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                if (IsGameRunning())
+                    throw new InvalidOperationException(Local("Zamknij otwarte okno gry i spróbuj ponownie.", "Close the running game and try again."));
+                await ClientUpdater.PrepareAsync(release, gameFolder, reporter, cancellation.Token);
+                cancellation.Token.ThrowIfCancellationRequested();
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    starting = true;
+                    RememberVerifiedRelease(release.Version);
+                    Cancel.IsEnabled = false;
+                    PlayLabel.Text = Local("Uruchamianie…", "Starting…");
+                    Operation.Text = Local("Uruchamianie gry…", "Starting the game…");
+                    Details.Text = "";
+                    AnimateProgress(1);
+                });
+                cancellation.Token.ThrowIfCancellationRequested();
+                var startInfo = new ProcessStartInfo(ClientUpdater.SafePath(gameFolder, "otclient_dx_x64.exe"))
+                {
+                    WorkingDirectory = gameFolder,
+                    UseShellExecute = false,
+                };
+                return System.Diagnostics.Process.Start(startInfo)
+                    ?? throw new InvalidOperationException("Nie udało się uruchomić gry.");
+            }
+
+            PlayLabel.Text = Local("Aktualizacja…", "Updating…");
+            session = await PrepareAndStartAsync();
+            ReadInstalledVersion();
+            RenderVersions();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidDataException or InvalidOperationException or IOException or UnauthorizedAccessException or OperationCanceledException or System.ComponentModel.Win32Exception)
+        {
+            Operation.Text = cancellation.IsCancellationRequested ? Local("Aktualizacja anulowana.", "Update cancelled.") : Local(ex.Message, "Unable to update or start the game.");
+            Operation.ToolTip = ex.Message;
+        }
+        finally
+        {
+            if (operation == cancellation) operation = null;
+            cancellation.Dispose();
+            Play.IsEnabled = true;
+            Cancel.IsEnabled = false;
+            PlayLabel.Text = Local(installedVersion is null ? "Graj" : "Aktualizuj", installedVersion is null ? "Play" : "Update");
+            if (closeAfterCancellation) Close();
+        }
     }
 
     private static bool IsGameRunning()
