@@ -11,8 +11,8 @@ internal static class ClientUpdater
 {
     public const string LauncherVersion = "2.0.2";
     public const string Executable = "otclient_dx_x64.exe";
-    public const string Site = "https://welsavio.example";
-    private const string Updates = Site + "/client/updates/";
+    public static readonly string Site = Environment.GetEnvironmentVariable("WELSAVIO_SITE") ?? "https://welsavio.example";
+    private static readonly string Updates = Site + "/client/updates/";
     private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -25,7 +25,7 @@ internal static class ClientUpdater
         var release = await JsonSerializer.DeserializeAsync<Release>(await response.Content.ReadAsStreamAsync(cancellation), Json, cancellation)
             ?? throw new InvalidDataException("Brak danych wydania.");
         if (!Version.TryParse(release.MinimumLauncherVersion, out var minimum) || minimum > new Version(LauncherVersion)) throw new InvalidDataException("Pobierz nowszy launcher ze strony WelsaVio.");
-        if (string.IsNullOrWhiteSpace(release.Version) || release.Protocol != 1525 || release.Executable != Executable || release.BaseUrl != Updates + "files/" || release.Archive is not { Url: Site + "/client/WelsaVio-Client.zip" } || release.Archive.Size <= 0 || !IsHash(release.Archive.Sha256) || release.Files is not { Length: > 0 }) throw new InvalidDataException("Manifest WelsaVio ma nieobsługiwany format.");
+        if (string.IsNullOrWhiteSpace(release.Version) || release.Protocol != 1525 || release.Executable != Executable || release.BaseUrl != Updates + "files/" || release.Archive?.Url != Site + "/client/WelsaVio-Client.zip" || release.Archive.Size <= 0 || !IsHash(release.Archive.Sha256) || release.Files is not { Length: > 0 }) throw new InvalidDataException("Manifest WelsaVio ma nieobsługiwany format.");
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in release.Files) if (file is null || !IsRelativePath(file.Path) || file.Size < 0 || !IsHash(file.Sha256) || !paths.Add(file.Path)) throw new InvalidDataException("Manifest zawiera nieprawidłową listę plików.");
         foreach (var path in release.Files)
