@@ -28,10 +28,10 @@ internal static class ClientUpdater
         if (string.IsNullOrWhiteSpace(release.Version) || release.Protocol != 1525 || release.Executable != Executable || release.BaseUrl != Updates + "files/" || release.Archive?.Url != Site + "/client/WelsaVio-Client.zip" || release.Archive.Size <= 0 || !IsHash(release.Archive.Sha256) || release.Files is not { Length: > 0 }) throw new InvalidDataException("Manifest WelsaVio ma nieobsługiwany format.");
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in release.Files) if (file is null || !IsRelativePath(file.Path) || file.Size < 0 || !IsHash(file.Sha256) || !paths.Add(file.Path)) throw new InvalidDataException("Manifest zawiera nieprawidłową listę plików.");
-        foreach (var path in release.Files)
+        foreach (var file in release.Files)
         {
-            for (var slash = path.Path.IndexOf('/'); slash >= 0; slash = path.Path.IndexOf('/', slash + 1))
-                if (paths.Contains(path.Path[..slash])) throw new InvalidDataException("Ścieżki w manifeście nakładają się.");
+            for (var slash = file.Path.IndexOf('/'); slash >= 0; slash = file.Path.IndexOf('/', slash + 1))
+                if (paths.Contains(file.Path[..slash])) throw new InvalidDataException("Ścieżki w manifeście nakładają się.");
         }
         if (!release.Files.Any(f => f.Path == Executable)) throw new InvalidDataException("W manifeście brakuje pliku gry.");
         return release;
