@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         installedVersion = null;
         try
         {
-            if (!File.Exists(ReceiptPath) || !File.Exists(Path.Combine(gameFolder, "otclient_dx_x64.exe")))
+            if (!File.Exists(ReceiptPath) || !File.Exists(Path.Combine(gameFolder, ClientUpdater.Executable)))
                 return;
             var lines = File.ReadAllLines(ReceiptPath);
             if (lines.Length == 2 && StringComparer.OrdinalIgnoreCase.Equals(lines[0], gameFolder))
@@ -297,12 +297,12 @@ public partial class MainWindow : Window
                     AnimateProgress(1);
                 });
                 cancellation.Token.ThrowIfCancellationRequested();
-                var startInfo = new ProcessStartInfo(ClientUpdater.SafePath(gameFolder, "otclient_dx_x64.exe"))
+                var startInfo = new ProcessStartInfo(ClientUpdater.SafePath(gameFolder, ClientUpdater.Executable))
                 {
                     WorkingDirectory = gameFolder,
                     UseShellExecute = false,
                 };
-                return System.Diagnostics.Process.Start(startInfo)
+                return Process.Start(startInfo)
                     ?? throw new InvalidOperationException("Nie udało się uruchomić gry.");
             }
 
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
 
     private static bool IsGameRunning()
     {
-        var processes = System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension("otclient_dx_x64.exe"));
+        var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ClientUpdater.Executable));
         foreach (var process in processes)
             process.Dispose();
         return processes.Length > 0;
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
                 selected.Equals(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Wskaż osobny folder klienta gry.");
             if (Directory.EnumerateFileSystemEntries(selected).Any() &&
-                !File.Exists(Path.Combine(selected, "otclient_dx_x64.exe")))
+                !File.Exists(Path.Combine(selected, ClientUpdater.Executable)))
                 throw new InvalidDataException("Wskaż pusty folder albo folder zawierający klienta WelsaVio.");
             Directory.CreateDirectory(SettingsDirectory);
             File.WriteAllText(SettingsPath, selected);
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
 
     private void OpenWebsite(string path)
     {
-        try { System.Diagnostics.Process.Start(new ProcessStartInfo("https://portal.example" + path) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo("https://portal.example" + path) { UseShellExecute = true }); }
         catch (System.ComponentModel.Win32Exception) { Operation.Text = Local("Nie udało się uruchomić przeglądarki.", "Unable to open the browser."); }
     }
     private void AccountClick(object sender, RoutedEventArgs args) => OpenWebsite("/index.php/account/create");
